@@ -1,0 +1,7 @@
+namespace Util.Browser
+{
+    public class UrlExt
+    {
+        public string Url { get; set; }
+    }
+}
