@@ -359,6 +359,7 @@ namespace Tracking
                         }
                         else
                         {
+                            _lastEdgeDataSync = null;
                             if (int.TryParse(responseObj["all_time"].ToString(), out res_all_time)) StatDataEntity.EdgeAllTime = res_all_time;
                             if (int.TryParse(responseObj["this_year"].ToString(), out res_y)) StatDataEntity.EdgeYear = res_y;
                             if (int.TryParse(responseObj["this_month"].ToString(), out res_m)) StatDataEntity.EdgeMonth = res_m;
