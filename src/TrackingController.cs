@@ -526,13 +526,13 @@ namespace Tracking
         public static void ChromeExtensionRemoved()
         {
             ChromeAdBlockActive = false;
-            OnAdBlockStateChanged?.Invoke(Browser.Chrome, false, EdgeAdBlockActive, EdgeAdBlockActive, true);
+            OnAdBlockStateChanged?.Invoke(Browser.Chrome, false, ChromeAdBlockActive, EdgeAdBlockActive, true);
         }
 
         public static void EdgeExtensionRemoved()
         {
             EdgeAdBlockActive = false;
-            OnAdBlockStateChanged?.Invoke(Browser.Edge, false, EdgeAdBlockActive, EdgeAdBlockActive, true);
+            OnAdBlockStateChanged?.Invoke(Browser.Edge, false, ChromeAdBlockActive, EdgeAdBlockActive, true);
         }
 
         /// <summary>
