@@ -1106,8 +1106,8 @@ namespace Tracking
                 ret.ThisDay = dateFromFile.Date.CompareTo(dateOfToday) >= 0;
 
                 Calendar cal = System.Globalization.CultureInfo.InvariantCulture.Calendar;
-                // Week 1 starts on 1 January and weeks begin on Sunday. Only week numbers are
-                // compared, not years.
+                // Week 1 starts on 1 January and weeks begin on Sunday. Week and month numbers
+                // count only within the same year.
                 int weekOfFile = cal.GetWeekOfYear(fileDateUtc, CalendarWeekRule.FirstDay, DayOfWeek.Sunday);
                 int weekOfToday = cal.GetWeekOfYear(todayDateUtc, CalendarWeekRule.FirstDay, DayOfWeek.Sunday);
 
@@ -1116,8 +1116,8 @@ namespace Tracking
                 int yearOfFile = cal.GetYear(fileDateUtc);
                 int yearOfToday = cal.GetYear(todayDateUtc);
 
-                if (weekOfFile == weekOfToday) ret.ThisWeek = true;
-                if (monthOfFile == monthOfToday) ret.ThisMonth = true;
+                if (weekOfFile == weekOfToday && yearOfFile == yearOfToday) ret.ThisWeek = true;
+                if (monthOfFile == monthOfToday && yearOfFile == yearOfToday) ret.ThisMonth = true;
                 if (yearOfFile == yearOfToday) ret.ThisYear = true;
             }
             catch (Exception error)
