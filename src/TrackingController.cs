@@ -691,6 +691,11 @@ namespace Tracking
                 {
                 }
             }
+            else
+            {
+                // 5. send adblocking state - read from STR file
+                SendChangeEdgeAdBlockState(EdgeAdBlockActive);
+            }
 
             OnEdgeConnected?.Invoke();
         }

@@ -73,13 +73,13 @@ namespace Tracking
             {
                 StatDataEntity.ChromeYear = 0;
                 StatDataEntity.ChromeMonth = 0;
-                StatDataEntity.ChromeWeek = 0;
+                if (!IsWeekGood(StatDataEntity.LastChromeDataSyncDate)) StatDataEntity.ChromeWeek = 0;
                 StatDataEntity.ChromeDay = 0;
             }
             else if (StatDataEntity.LastChromeDataSyncDate.Month != DateTime.Now.Month)
             {
                 StatDataEntity.ChromeMonth = 0;
-                StatDataEntity.ChromeWeek = 0;
+                if (!IsWeekGood(StatDataEntity.LastChromeDataSyncDate)) StatDataEntity.ChromeWeek = 0;
                 StatDataEntity.ChromeDay = 0;
             }
             else if (!IsWeekGood(StatDataEntity.LastChromeDataSyncDate))
@@ -97,13 +97,13 @@ namespace Tracking
             {
                 StatDataEntity.EdgeYear = 0;
                 StatDataEntity.EdgeMonth = 0;
-                StatDataEntity.EdgeWeek = 0;
+                if (!IsWeekGood(StatDataEntity.LastEdgeDataSyncDate)) StatDataEntity.EdgeWeek = 0;
                 StatDataEntity.EdgeDay = 0;
             }
             else if (StatDataEntity.LastEdgeDataSyncDate.Month != DateTime.Now.Month)
             {
                 StatDataEntity.EdgeMonth = 0;
-                StatDataEntity.EdgeWeek = 0;
+                if (!IsWeekGood(StatDataEntity.LastEdgeDataSyncDate)) StatDataEntity.EdgeWeek = 0;
                 StatDataEntity.EdgeDay = 0;
             }
             else if (!IsWeekGood(StatDataEntity.LastEdgeDataSyncDate))
@@ -121,13 +121,13 @@ namespace Tracking
             {
                 StatDataEntity.FirefoxYear = 0;
                 StatDataEntity.FirefoxMonth = 0;
-                StatDataEntity.FirefoxWeek = 0;
+                if (!IsWeekGood(StatDataEntity.LastFirefoxDataSyncDate)) StatDataEntity.FirefoxWeek = 0;
                 StatDataEntity.FirefoxDay = 0;
             }
             else if (StatDataEntity.LastFirefoxDataSyncDate.Month != DateTime.Now.Month)
             {
                 StatDataEntity.FirefoxMonth = 0;
-                StatDataEntity.FirefoxWeek = 0;
+                if (!IsWeekGood(StatDataEntity.LastFirefoxDataSyncDate)) StatDataEntity.FirefoxWeek = 0;
                 StatDataEntity.FirefoxDay = 0;
             }
             else if (!IsWeekGood(StatDataEntity.LastFirefoxDataSyncDate))

@@ -16,7 +16,7 @@ namespace Tracking
     public class WebSocketServer
     {
 
-        private readonly CancellationTokenSource _cancelationSource = new CancellationTokenSource();
+        private CancellationTokenSource _cancelationSource = new CancellationTokenSource();
         private readonly HttpListener _listener = new HttpListener();
         private CancellationToken _webSocketCancelation;
         private int _socketId;
@@ -34,6 +34,7 @@ namespace Tracking
 
         public async void Start()
         {
+            if (_cancelationSource.IsCancellationRequested) _cancelationSource = new CancellationTokenSource();
             _webSocketCancelation = _cancelationSource.Token;
             try
             {
@@ -48,7 +49,6 @@ namespace Tracking
                                 OnWriteLog?.Invoke($"Server started listening on {prefix}");
                             }
                             Task.Run(() => Listen().ConfigureAwait(false), _webSocketCancelation);
-                            OnClientOpened?.Invoke();
                         }
                 }
                 else
@@ -125,6 +125,7 @@ namespace Tracking
             {
                 webSocketContext = await listenerContext.AcceptWebSocketAsync(null);
                 OnWriteLog?.Invoke("Client connected: " + webSocketContext.Origin);
+                OnClientOpened?.Invoke();
             }
             catch (Exception e)
             {
@@ -143,6 +144,7 @@ namespace Tracking
             try
             {
                 var receiveBuffer = new byte[10240];
+                var message = new List<byte>();
                 while (webSocket.State == WebSocketState.Open)
                 {
                     if (token.IsCancellationRequested) break;
@@ -158,7 +160,10 @@ namespace Tracking
                     }
                     else if (receiveResult.MessageType == WebSocketMessageType.Text)
                     {
-                        var data = Encoding.UTF8.GetString(receiveBuffer, 0, receiveResult.Count);
+                        message.AddRange(new ArraySegment<byte>(receiveBuffer, 0, receiveResult.Count));
+                        if (!receiveResult.EndOfMessage) continue;
+                        var data = Encoding.UTF8.GetString(message.ToArray());
+                        message.Clear();
                         OnTextMsgRecvd?.Invoke(data);
                     }
                     else
@@ -184,7 +189,7 @@ namespace Tracking
         private static readonly ConcurrentDictionary<int, BlockingCollection<string>> _broadcastQueues = new ConcurrentDictionary<int, BlockingCollection<string>>();
         private async Task WatchForBroadcasts(int socketId, WebSocket socket, CancellationToken socketToken)
         {
-            while (!socketToken.IsCancellationRequested)
+            while (!socketToken.IsCancellationRequested && _broadcastQueues.ContainsKey(socketId))
             {
                 var doClose = 0;
                 try

@@ -32,7 +32,7 @@ namespace Tracking.Tests
         {
             TrackingController.StartListeningExtensions();
             var extension = new Extension();
-            await extension._socket.ConnectAsync(Endpoint, CancellationToken.None);
+            await extension._socket.ConnectAsync(Endpoint, new CancellationTokenSource(TimeSpan.FromSeconds(15)).Token);
             // The server adds the socket's broadcast queue just after the handshake.
             await Task.Delay(300);
             return extension;

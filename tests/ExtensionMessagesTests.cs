@@ -89,11 +89,15 @@ namespace Tracking.Tests
             StatDataEntity.ChromeAllTime = StatDataEntity.ChromeYear = StatDataEntity.ChromeMonth = StatDataEntity.ChromeWeek = StatDataEntity.ChromeDay = 5;
             StatDataEntity.LastEdgeDataSyncDate = DateTime.Now;
             StatDataEntity.EdgeAllTime = StatDataEntity.EdgeYear = StatDataEntity.EdgeMonth = StatDataEntity.EdgeWeek = StatDataEntity.EdgeDay = 5;
+            // Monday of this week, which may lie in the month or year before.
+            StatDataEntity.LastFirefoxDataSyncDate = DateTime.Now.Date.AddDays(-(((int)DateTime.Now.DayOfWeek + 6) % 7));
+            StatDataEntity.FirefoxWeek = 5;
 
             TrackingStatData.CheckDates();
 
             Assert.Equal(new[] { 5, 0, 0, 0, 0 }, new[] { StatDataEntity.ChromeAllTime, StatDataEntity.ChromeYear, StatDataEntity.ChromeMonth, StatDataEntity.ChromeWeek, StatDataEntity.ChromeDay });
             Assert.Equal(new[] { 5, 5, 5, 5, 5 }, new[] { StatDataEntity.EdgeAllTime, StatDataEntity.EdgeYear, StatDataEntity.EdgeMonth, StatDataEntity.EdgeWeek, StatDataEntity.EdgeDay });
+            Assert.Equal(5, StatDataEntity.FirefoxWeek);
         }
 
         [Fact]
@@ -105,6 +109,9 @@ namespace Tracking.Tests
                 await extension.SendAsync("{\"Browser\":\"CHROME\",\"Command\":\"WHITELIST\",\"Value\":[{\"Url\":\"a.example\"},{\"Url\":\"b.example\"},{\"Url\":\"b.example\"}]}");
                 Assert.Equal("{\"Browser\": \"NOTSPECIFIED\", \"Command\": \"MERGEDWHITELIST\", \"Value\": [{\"Url\":\"a.example\"},{\"Url\":\"b.example\"}]}", await extension.ReceiveAsync());
 
+                var sites = string.Join(",", Enumerable.Range(0, 600).Select(i => $"{{\"Url\":\"site{i}.example\"}}"));
+                await extension.SendAsync("{\"Browser\":\"EDGE\",\"Command\":\"MERGEDWHITELIST\",\"Value\":[" + sites + "]}");
+                await Extension.WaitUntil(() => UrlExclusionsWhiteList.Load().Count == 600);
                 await extension.SendAsync("{\"Browser\":\"EDGE\",\"Command\":\"MERGEDWHITELIST\",\"Value\":[{\"Url\":\"c.example\"}]}");
                 await Extension.WaitUntil(() => UrlExclusionsWhiteList.Load().Select(url => url.Url).SequenceEqual(new[] { "c.example" }));
                 TrackingController.SendNewWhitelist();

@@ -11,7 +11,7 @@ namespace Tracking.Tests
     public class ServeTests
     {
         [Fact]
-        public async Task ConnectedExtensionGetsRegistrationWhitelistAndStateUntilStopped()
+        public async Task ConnectedExtensionGetsRegistrationWhitelistAndStateUntilStoppedAndStartedAgain()
         {
             using (var extension = await Extension.ConnectAsync())
             {
@@ -27,11 +27,16 @@ namespace Tracking.Tests
 
             TrackingController.StopListeningExtensions();
             await Assert.ThrowsAnyAsync<WebSocketException>(() => new ClientWebSocket().ConnectAsync(Extension.Endpoint, CancellationToken.None));
+            using (await Extension.ConnectAsync())
+            {
+            }
         }
 
         [Fact]
         public async Task BadMessagesChangeNothingAndTheServerGoesOn()
         {
+            TrackingController.StartListeningExtensions();
+            var timers = Timer.ActiveCount;
             using (var broken = await Extension.ConnectAsync())
             {
                 await broken.SendAsync("not json");
@@ -46,6 +51,10 @@ namespace Tracking.Tests
                 await Extension.WaitUntil(() => TrackingController.EdgeAdBlockActive);
                 Assert.False(TrackingController.ChromeAdBlockActive);
             }
+            // The broadcast loop of each closed connection ends with it. The listener keeps a timer
+            // of each of the two HTTP connections for their keep-alive.
+            await Task.Delay(1000);
+            Assert.InRange(Timer.ActiveCount, 0, timers + 2);
         }
     }
 }
