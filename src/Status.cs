@@ -98,7 +98,7 @@ namespace Tracking
             // Matches any manifest line containing "MyAdBlocker", then takes the manifest's
             // grandparent folder, which under Extensions is the extension-id folder above the
             // version folder. ReadLines is lazy, so the scan stops at the first hit.
-            var hasMyAdBlocker = System.IO.Directory
+            var markedExtensions = System.IO.Directory
               .EnumerateFiles(pathExtensions, "*manifest.json", System.IO.SearchOption.AllDirectories)
               .SelectMany(file => System.IO.File.ReadLines(file), (file, line) => new { file, line })
               .Where(e => e.line.Contains("MyAdBlocker"))
@@ -107,10 +107,10 @@ namespace Tracking
               .Select(e => new { e.directoryInfo, Installed = true });
             // Installed is always true in this sequence, so the first element found sets the
             // result and ends the loop. The continue below never runs.
-            foreach (var extInstalledExtension in hasMyAdBlocker)
+            foreach (var markedExtension in markedExtensions)
             {
-              LoggerIa.Write("Edge file name: " + extInstalledExtension.directoryInfo.FullName);
-              if (!extInstalledExtension.Installed) continue;
+              LoggerIa.Write("Edge file name: " + markedExtension.directoryInfo.FullName);
+              if (!markedExtension.Installed) continue;
               installed = true;
               break;
 
@@ -139,17 +139,17 @@ namespace Tracking
           if (!System.IO.Directory.Exists(pathExtensions)) continue;
           try
           {
-            var hasMyAdBlocker = System.IO.Directory.
+            var markedExtensions = System.IO.Directory.
               EnumerateFiles(pathExtensions, "*manifest.json", System.IO.SearchOption.AllDirectories)
               .SelectMany(file => System.IO.File.ReadLines(file), (file, line) => new { file, line })
               .Where(e => e.line.Contains("MyAdBlocker"))
               .Select(e => new { e, directoryInfo = System.IO.Directory.GetParent(e.file)?.Parent })
               .Where(e => e.directoryInfo != null)
               .Select(e => new { e.directoryInfo, Installed = true });
-            foreach (var extInstalledExtension in hasMyAdBlocker)
+            foreach (var markedExtension in markedExtensions)
             {
-              LoggerIa.Write("Chrome file name: " + extInstalledExtension.directoryInfo.Name);
-              if (!extInstalledExtension.Installed) continue;
+              LoggerIa.Write("Chrome file name: " + markedExtension.directoryInfo.Name);
+              if (!markedExtension.Installed) continue;
               installed = true;
               break;
 
