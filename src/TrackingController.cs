@@ -31,7 +31,7 @@ namespace Tracking
         static WebSocketServer _server;
         #endregion
 
-        #region Exapnsions startup and close
+        #region Extensions startup and close
         static readonly AutoResetEvent AutoResetEventProcess;
         static readonly AutoResetEvent AutoResetEventChromeFinished;
         static readonly AutoResetEvent AutoResetEventEdgeFinished;
@@ -118,11 +118,11 @@ namespace Tracking
             }
         }
 
-        static bool _edgeAdBlockerActive;
+        static bool _edgeAdBlockActive;
         public static bool EdgeAdBlockActive
         {
-            get => _edgeAdBlockerActive;
-            set => _edgeAdBlockerActive = value;
+            get => _edgeAdBlockActive;
+            set => _edgeAdBlockActive = value;
         }
 
         #endregion
@@ -562,11 +562,11 @@ namespace Tracking
         /// </summary>
         private static string GetUpgradeHash(string data)
         {
-            var MagicKEy = "258EAFA5-E914-47DA-95CA-C5AB0DC85B11";
+            var magicKey = "258EAFA5-E914-47DA-95CA-C5AB0DC85B11";
             var regexKey = new Regex("Sec-WebSocket-Key: (.*)");
 
             var key = regexKey.Match(data).Groups[1].Value.Trim();
-            var fullKey = key + MagicKEy;
+            var fullKey = key + magicKey;
             var l1 = Encoding.UTF8.GetBytes(fullKey);
             var hash = SHA1.Create().ComputeHash(l1);
             return Convert.ToBase64String(hash);
@@ -808,17 +808,17 @@ namespace Tracking
             OnChromeConnected += TrackingController_ChromeConnected;
             OnEdgeConnected += TrackingController_EdgeConnected;
             StartStopListener(true);
-            Task TchromeUninstall = Task.Factory.StartNew(() =>
+            Task chromeUninstall = Task.Factory.StartNew(() =>
             {
                 StartChromeOnUninstall(Status.IsExtensionChromeInstalled);
-            }).ContinueWith(logger => { LoggerIa.Write("TryRemoveChromeAndEdgeExtensions: Uninstall Chrome ex is finished"); });
+            }).ContinueWith(task => { LoggerIa.Write("TryRemoveChromeAndEdgeExtensions: Uninstall Chrome ex is finished"); });
             
-            Task TedgeUninstall = Task.Factory.StartNew(() =>
+            Task edgeUninstall = Task.Factory.StartNew(() =>
             {
                 StartEdgeOnUninstall();
-            }).ContinueWith(logger => { LoggerIa.Write("TryRemoveChromeAndEdgeExtensions: Uninstall Edge ex is finished"); });
+            }).ContinueWith(task => { LoggerIa.Write("TryRemoveChromeAndEdgeExtensions: Uninstall Edge ex is finished"); });
 
-            List<Task> taskList = new List<Task> { TchromeUninstall, TedgeUninstall };
+            List<Task> taskList = new List<Task> { chromeUninstall, edgeUninstall };
             try
             {
                 // On timeout WaitAll returns false rather than throwing. The loop below only logs
@@ -950,7 +950,7 @@ namespace Tracking
 
         public delegate void ChromeAdBlockChangedTriggerNotify();
 
-        public delegate void AdBlockStateChanged(Browser browser, bool changeFromExtnsion,
+        public delegate void AdBlockStateChanged(Browser browser, bool changeFromExtension,
             bool chromeActive, bool edgeActive, bool runWizard = false);
         #endregion
 
