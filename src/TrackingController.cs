@@ -102,8 +102,7 @@ namespace Tracking
         {
             // One file per browser, named by the enum name plus "stats", for example
             // ...\Chromestats.
-            var fileName = Path.Combine(LocalAppData, LabelSetup.LabelNameNoSpace, browser.ToString() + @"stats");
-            return fileName;
+            return Path.Combine(LocalAppData, LabelSetup.LabelNameNoSpace, browser.ToString() + @"stats");
         }
 
         static bool _chromeAdBlockActive;
@@ -567,8 +566,7 @@ namespace Tracking
 
             var key = regexKey.Match(data).Groups[1].Value.Trim();
             var fullKey = key + magicKey;
-            var l1 = Encoding.UTF8.GetBytes(fullKey);
-            var hash = SHA1.Create().ComputeHash(l1);
+            var hash = SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(fullKey));
             return Convert.ToBase64String(hash);
         }
         #endregion
@@ -1015,22 +1013,10 @@ namespace Tracking
             var outStats = new ExtensionStats();
             
             outStats.AllTime = chr_stats.AllTime + edg_stats.AllTime;
-
-            var tmp1 = chr_stats.IsThisYear ? chr_stats.ThisYear : 0;
-            var tmp2 = edg_stats.IsThisYear ? edg_stats.ThisYear : 0;
-            outStats.ThisYear = tmp1 + tmp2;
-
-            var tmp3 = chr_stats.IsThisMonth ? chr_stats.ThisMonth : 0;
-            var tmp4 = edg_stats.IsThisMonth ? edg_stats.ThisMonth : 0;
-            outStats.ThisMonth = tmp3 + tmp4;
-
-            var tmp5 = chr_stats.IsThisWeek ? chr_stats.ThisWeek : 0;
-            var tmp6 = edg_stats.IsThisWeek ? edg_stats.ThisWeek : 0;
-            outStats.ThisWeek = tmp5 + tmp6;
-
-            var tmp7 = chr_stats.IsThisDay ? chr_stats.ThisDay : 0;
-            var tmp8 = edg_stats.IsThisDay ? edg_stats.ThisDay : 0;
-            outStats.ThisDay = tmp7 + tmp8;
+            outStats.ThisYear = (chr_stats.IsThisYear ? chr_stats.ThisYear : 0) + (edg_stats.IsThisYear ? edg_stats.ThisYear : 0);
+            outStats.ThisMonth = (chr_stats.IsThisMonth ? chr_stats.ThisMonth : 0) + (edg_stats.IsThisMonth ? edg_stats.ThisMonth : 0);
+            outStats.ThisWeek = (chr_stats.IsThisWeek ? chr_stats.ThisWeek : 0) + (edg_stats.IsThisWeek ? edg_stats.ThisWeek : 0);
+            outStats.ThisDay = (chr_stats.IsThisDay ? chr_stats.ThisDay : 0) + (edg_stats.IsThisDay ? edg_stats.ThisDay : 0);
 
             outStats.Counter1 = chr_stats.Counter1 + edg_stats.Counter1;
             outStats.Counter2 = chr_stats.Counter2 + edg_stats.Counter2;
@@ -1103,12 +1089,10 @@ namespace Tracking
                 var fileDateUtc = fileInfo.LastWriteTimeUtc;
                 var todayDateUtc = DateTime.UtcNow;
 
-                ret = new TimeCheckResultFromFileForStats();
-
                 var dateFromFile = fileDateUtc.Date;
                 var dateOfToday = todayDateUtc.Date;
                 // A write time later than today also counts as this day.
-                ret.ThisDay = dateFromFile.Date.CompareTo(dateOfToday) >= 0;
+                ret.ThisDay = dateFromFile.CompareTo(dateOfToday) >= 0;
 
                 Calendar cal = System.Globalization.CultureInfo.InvariantCulture.Calendar;
                 // Week 1 starts on 1 January and weeks begin on Sunday. Week and month numbers
