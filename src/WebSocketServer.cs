@@ -61,7 +61,7 @@ namespace Tracking
             }
             catch (Exception ex)
             {
-                OnWriteLog?.Invoke($"Unable to start listener: " + ex.StackTrace);
+                OnWriteLog?.Invoke("Unable to start listener: " + ex.StackTrace);
             }
         }
 
@@ -85,7 +85,7 @@ namespace Tracking
                 }
                 catch (Exception ex)
                 {
-                    OnWriteLog?.Invoke($"Context crash: {(ex.Message)}");
+                    OnWriteLog?.Invoke($"Context crash: {ex.Message}");
                 }
             }
         }
@@ -191,7 +191,7 @@ namespace Tracking
         {
             while (!socketToken.IsCancellationRequested && _broadcastQueues.ContainsKey(socketId))
             {
-                var doClose = 0;
+                var doClose = false;
                 try
                 {
                     await Task.Delay(250, socketToken);
@@ -206,7 +206,7 @@ namespace Tracking
                 }
                 catch (OperationCanceledException)
                 {
-                    doClose = 1;
+                    doClose = true;
                 }
                 catch (Exception e)
                 {
@@ -217,7 +217,7 @@ namespace Tracking
                                                           e.InnerException.Message);
                 }
 
-                if (doClose == 1 && socket.State == WebSocketState.Open)
+                if (doClose && socket.State == WebSocketState.Open)
                 {
                     await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
                 }
